@@ -168,6 +168,9 @@ namespace SyncOCI.Core
                     case "MQ_INTEGRATION_QUEUE_NAME":
                         MQ_INTEGRATION_QUEUE_NAME = fieldValue;
                         break;
+                    case "MQ_SYNCPROXY_QUEUE_NAME":
+                        MQ_SYNCPROXY_QUEUE_NAME = fieldValue;
+                        break;
                     case "MQ_SYNCOCI_QUEUE_NAME":
                         MQ_SYNCOCI_QUEUE_NAME = fieldValue;
                         break;
@@ -176,6 +179,9 @@ namespace SyncOCI.Core
                         break;
                     case "MQ_INTEGRATION_ROUTING_KEY":
                         MQ_INTEGRATION_ROUTING_KEY = fieldValue;
+                        break;
+                    case "MQ_SYNCPROXY_ROUTING_KEY":
+                        MQ_SYNCPROXY_ROUTING_KEY = fieldValue;
                         break;
                     case "MQ_SYNCOCI_ROUTING_KEY":
                         MQ_SYNCOCI_ROUTING_KEY = fieldValue;

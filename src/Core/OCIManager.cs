@@ -10,7 +10,6 @@ using System.Linq;
 using System.Net.Http.Headers;
 using System.Diagnostics;
 using SyncOCI.Model;
-using SyncOCI.Rmq;
 using System.IO;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.OpenSsl;
