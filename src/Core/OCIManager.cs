@@ -267,7 +267,7 @@ namespace SyncOCI.Core
         }
 
         /// <summary>
-        /// Maps display name to OCID using only the first element of each page body. A repeated
+        /// Maps display name to OCID for every element of every page body. A repeated
         /// display name makes Add throw, and then the whole method returns null.
         /// </summary>
         public Dictionary<string, string> GetNestedFilterDict(List<List<string>> nestedResources)
@@ -281,10 +281,12 @@ namespace SyncOCI.Core
                     foreach (string responseBody in innerList)
                     {
                         dynamic jsonObject = JsonConvert.DeserializeObject(responseBody);
-                        var item = jsonObject[0];
-                        string id = (string)item.SelectToken("$.id");
-                        string name = (string)item.SelectToken("$.displayName");
-                        nestedFilterDict.Add(name, id);
+                        foreach (var item in jsonObject)
+                        {
+                            string id = (string)item.SelectToken("$.id");
+                            string name = (string)item.SelectToken("$.displayName");
+                            nestedFilterDict.Add(name, id);
+                        }
                     }
                 }
                 return nestedFilterDict;
@@ -479,8 +481,8 @@ namespace SyncOCI.Core
             return null;
         }
         /// <summary>
-        /// Returns the tenancy OCID followed by every compartment in its subtree. Only the first
-        /// page of the response is read.
+        /// Returns the tenancy OCID followed by every compartment in its subtree, from every page
+        /// of the response.
         /// </summary>
         private List<string> GetCompartmentsId(string region, string tenancyOcid, string apiKeyId, string privateKey)
         {
@@ -498,18 +500,20 @@ namespace SyncOCI.Core
 
                 List<string> responseBody = MakesTheUrlQuery(requestUri, apiKeyId, privateKey);
 
-                // Throws when the query returned null or no pages. The exception is caught below
-                // and produces null.
-                dynamic jsonObject = JsonConvert.DeserializeObject(responseBody[0]);
-
+                // Throws when the query returned null. The exception is caught below and
+                // produces null.
                 List<string> compartmentIds = new List<string>
             {
             tenancyOcid
             };
 
-                foreach (var item in jsonObject)
+                foreach (string page in responseBody)
                 {
-                    compartmentIds.Add((string)item.id);
+                    dynamic jsonObject = JsonConvert.DeserializeObject(page);
+                    foreach (var item in jsonObject)
+                    {
+                        compartmentIds.Add((string)item.id);
+                    }
                 }
 
                 return compartmentIds;

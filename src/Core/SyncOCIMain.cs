@@ -530,12 +530,11 @@ namespace SyncOCI.Core
 
                 if (elemento != null)
                 {
-                    // An empty "Sync timestamp tag" skips the timestamp. elemento.TagValues must
-                    // already be non-null here, which is only true if CreateTags added at least
-                    // one tag.
+                    // An empty "Sync timestamp tag" skips the timestamp. TagValues is still null
+                    // when CreateTags added no tag, so the list starts empty then.
                     if (tagSync != "")
                     {
-                        var elementTags = elemento.TagValues;
+                        var elementTags = elemento.TagValues ?? new List<TagValue>();
                         elementTags.Add(new TagValue()
                         {
                             Tag = tagSync,
@@ -547,9 +546,8 @@ namespace SyncOCI.Core
 
                     if (tempUrl.Count > 0)
                     {
-                        // Sorting is by the level string, not its number. Example: "10" sorts
-                        // before "2", so more than 9 levels come out in the wrong folder order.
-                        IEnumerable<KeyValuePair<string, string>> sortedDict = from entry in tempUrl orderby entry.Key ascending select entry;
+                        // Sorting is by the level's number, so "2" comes before "10".
+                        IEnumerable<KeyValuePair<string, string>> sortedDict = from entry in tempUrl orderby int.Parse(entry.Key) ascending select entry;
                         List<string> listOfDictionaryValues = new List<string>();
                         foreach (KeyValuePair<string, string> level in sortedDict)
                         {
