@@ -6,6 +6,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -175,6 +177,25 @@ namespace SyncOCI.Tests
             Assert.True(Logged("was synced at") || Logged("ReaderSyncConfiguration-Exception", 1));
             elements.AddRange(Read(cm.MQ_INTEGRATION_QUEUE_NAME, int.MaxValue, 0));
             return elements;
+        }
+
+        /// <summary>Calls a private member, as the service's timers and the installer's events do.</summary>
+        public static object Call(object target, string method, params object[] args)
+        {
+            try
+            {
+                return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
+            }
+            catch (TargetInvocationException e)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
+        }
+
+        public static void Set(object target, string field, object value)
+        {
+            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
         }
 
         public void Dispose()
