@@ -11,7 +11,7 @@ REGION=us-test-1
 DOMAIN=oci.test
 mkdir -p run
 if [ ! -f run/server.crt ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=OCI stand-in CA" \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=OCI stand-in CA $(date +%s%N)" \
         -keyout run/ca.key -out run/ca.crt 2>/dev/null
     openssl req -newkey rsa:2048 -nodes -subj "/CN=*.$REGION.$DOMAIN" \
         -keyout run/server.key -out run/server.csr 2>/dev/null

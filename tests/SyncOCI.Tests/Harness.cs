@@ -34,7 +34,7 @@ namespace SyncOCI.Tests
         public readonly SyncOCIMain sOci;
         private readonly IConnection hub;
         private readonly IModel hubChannel;
-        private readonly long logStart;
+        private long logStart;
 
         public Harness(string settings = "")
         {
@@ -137,7 +137,7 @@ namespace SyncOCI.Tests
         {
             var messages = new List<JObject>();
             DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (messages.Count < count && DateTime.Now < end)
+            do
             {
                 BasicGetResult result = hubChannel.BasicGet(queue, true);
                 if (result == null)
@@ -146,11 +146,17 @@ namespace SyncOCI.Tests
                     continue;
                 }
                 messages.Add(JObject.Parse(Encoding.UTF8.GetString(result.Body.ToArray())));
-            }
+            } while (messages.Count < count && DateTime.Now < end);
             return messages;
         }
 
-        /// <summary>True once the log written since this harness began holds text.</summary>
+        /// <summary>Makes Logged look only at what is written from now on.</summary>
+        public void Mark()
+        {
+            logStart = new FileInfo(LogFile).Length;
+        }
+
+        /// <summary>True once the log written since the last mark holds text.</summary>
         public bool Logged(string text, int seconds = 30)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
@@ -172,6 +178,7 @@ namespace SyncOCI.Tests
         /// <summary>Sends a configuration and returns the elements published for it.</summary>
         public List<JObject> Sync(JObject configuration, int expected)
         {
+            Mark();
             Send(configuration);
             var elements = Read(cm.MQ_INTEGRATION_QUEUE_NAME, expected);
             Assert.True(Logged("was synced at") || Logged("ReaderSyncConfiguration-Exception", 1));

@@ -30,5 +30,14 @@ namespace SyncOCI.Tests
                 return Convert.ToBase64String(salt.Concat(iv).Concat(cipher).ToArray());
             }
         }
+
+        [Fact]
+        public void DecryptReadsTheSaltIvCipherLayoutAndTheHashIsSha256()
+        {
+            Assert.Equal("line one\nline two", Licensing.StringCipher.Decrypt(Encrypt("line one\nline two", "test passphrase"), "test passphrase"));
+            Harness.WriteSettings();
+            var cm = new Core.ConfigManager();
+            Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", new Licensing.Licensing(ref cm).GetSHA256("abc"));
+        }
     }
 }
