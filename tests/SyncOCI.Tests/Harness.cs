@@ -39,7 +39,7 @@ namespace SyncOCI.Tests
         public Harness(string settings = "")
         {
             WriteSettings(settings);
-            logStart = File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
+            Mark();
             cm = new ConfigManager();
             rbMQ = new RabbitManager(cm);
             foreach (string queue in new[] { cm.MQ_INTEGRATION_QUEUE_NAME, cm.MQ_SYNCPROXY_QUEUE_NAME, cm.MQ_SYNCOCI_QUEUE_NAME, cm.MQ_LOGPULLER_QUEUE_NAME })
@@ -153,7 +153,7 @@ namespace SyncOCI.Tests
         /// <summary>Makes Logged look only at what is written from now on.</summary>
         public void Mark()
         {
-            logStart = new FileInfo(LogFile).Length;
+            logStart = File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
         }
 
         /// <summary>True once the log written since the last mark holds text.</summary>

@@ -25,35 +25,28 @@ namespace SyncOCI.Tests
             Assert.Empty(harness.Read(harness.cm.MQ_SYNCPROXY_QUEUE_NAME, 1, 0));
         }
 
+        /// <summary>Sets one tag of a tenancy-level configuration and checks that the message stops.</summary>
+        private static void AssertTagStops(Harness harness, string tag, string value, string logLine)
+        {
+            var configuration = NamedConfiguration("identity", "availabilityDomains", namePath: "name");
+            configuration["TagValues"][tag] = value;
+            AssertStopped(harness, configuration, logLine);
+        }
+
         [Fact]
         public void ValidatorsAndCredentialsStopTheMessage()
         {
             using (var harness = new Harness())
             {
-                var emptyTag = NamedConfiguration("identity", "availabilityDomains", namePath: "name");
-                emptyTag["TagValues"]["Main package"] = "";
-                AssertStopped(harness, emptyTag, "Please fill: 'Main package'");
-
-                var blankMask = NamedConfiguration("identity", "availabilityDomains", namePath: "name");
-                blankMask["TagValues"]["Read data only after"] = "  :  ";
-                AssertStopped(harness, blankMask, "Please fill: 'Read data only after'");
-
-                var otherHour = NamedConfiguration("identity", "availabilityDomains", namePath: "name");
-                otherHour["TagValues"]["Read data only after"] = DateTime.Now.AddHours(1).ToString("HH") + ":00";
-                AssertStopped(harness, otherHour, "TimeValidator = False");
-
+                AssertTagStops(harness, "Main package", "", "Please fill: 'Main package'");
+                AssertTagStops(harness, "Read data only after", "  :  ", "Please fill: 'Read data only after'");
+                AssertTagStops(harness, "Read data only after", DateTime.Now.AddHours(1).ToString("HH") + ":00", "TimeValidator = False");
                 var repeatedLevel = NamedConfiguration("identity", "availabilityDomains", namePath: "name");
                 repeatedLevel["AttributeConnections"][0]["Target"]["TagValues"]["Defines hierarchical folder at level"] = "1";
                 repeatedLevel["TagValueConnections"] = new JArray(Harness.Connection("id", "Id", target: "Defines hierarchical folder at level=1"));
                 AssertStopped(harness, repeatedLevel, "HierarchyValidator = False");
-
-                var unknownIdentity = NamedConfiguration("identity", "availabilityDomains", namePath: "name");
-                unknownIdentity["TagValues"]["Identity name"] = "Unknown";
-                AssertStopped(harness, unknownIdentity, "'Unknown'");
-
-                var noFingerprint = NamedConfiguration("identity", "availabilityDomains", namePath: "name");
-                noFingerprint["TagValues"]["Identity name"] = "NoFingerprint";
-                AssertStopped(harness, noFingerprint, "Please fill: 'FINGERPRINT' in ociconnection.config for 'NoFingerprint'");
+                AssertTagStops(harness, "Identity name", "Unknown", "'Unknown'");
+                AssertTagStops(harness, "Identity name", "NoFingerprint", "Please fill: 'FINGERPRINT' in ociconnection.config for 'NoFingerprint'");
             }
         }
 
@@ -108,9 +101,7 @@ namespace SyncOCI.Tests
         {
             using (var harness = new Harness())
             {
-                var configuration = NamedConfiguration("identity", "availabilityDomains", namePath: "name");
-                configuration["TagValues"]["Identity name"] = "WrongKey";
-                AssertStopped(harness, configuration, "MakesTheUrlQuery-Status Code: Unauthorized");
+                AssertTagStops(harness, "Identity name", "WrongKey", "MakesTheUrlQuery-Status Code: Unauthorized");
             }
         }
 
