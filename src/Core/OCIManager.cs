@@ -110,11 +110,6 @@ namespace SyncOCI.Core
                     //NUEVA IMPLEMENTACION PARA CATALOGAR LAS SUBNETS
                     if (ociParentList == "subnet")
                     {
-                        // With the "ApiVersion/resource/[nested-resource]" structure the URL ends
-                        // in "?subnet". Appending "Id=" and a subnet OCID below turns it into
-                        // "?subnetId=<ocid>".
-                        string ociRequestUrl = CreateOCIRequestUrl(ociService, ociRegion, ociDomain, ociApiVersion, ociResource, ociParentList, ociRequestStructure, null, additionalparameters);
-
                         // Subnets are always listed from the core iaas service with this fixed API
                         // version, whatever service the tags name.
                         string tempService = "iaas";
@@ -125,12 +120,14 @@ namespace SyncOCI.Core
                         List<List<string>> nestedResponses = GetNestedResponseList(ociParentList, tempService, ociRegion, ociDomain, tempApiVersion, tempResource, null, null, apiKeyId, privateKey);
                         Dictionary<string, string> nestedFilterDict = GetNestedFilterDict(nestedResponses);
 
-                        ociRequestUrl = ociRequestUrl + "Id=";
                         // Issues one request per subnet. The dictionary key is the subnet display
-                        // name, and only the OCID value goes into the URL.
+                        // name, and only the OCID value goes into the URL. With the
+                        // "ApiVersion/resource/[nested-resource]" structure the URL ends in
+                        // "?" + the parent list, so "subnetId=<ocid>" comes first in the query and
+                        // the additional parameters after it.
                         foreach (KeyValuePair<string, string> item in nestedFilterDict)
                         {
-                            string tempOciRequestUrl = ociRequestUrl + item.Value;
+                            string tempOciRequestUrl = CreateOCIRequestUrl(ociService, ociRegion, ociDomain, ociApiVersion, ociResource, ociParentList + "Id=" + item.Value, ociRequestStructure, null, additionalparameters);
                             responseBody = MakesTheUrlQuery(tempOciRequestUrl, apiKeyId, privateKey);
                             if (responseBody != null && responseBody.Count > 0)
                             {
@@ -626,7 +623,7 @@ namespace SyncOCI.Core
                 {
                     foreach (var kvp in additionalparameters)
                     {
-                        ociRequestUri = ociRequestUri + "&" + kvp.Key + "=" + kvp.Value;
+                        ociRequestUri = ociRequestUri + (ociRequestUri.Contains("?") ? "&" : "?") + kvp.Key + "=" + kvp.Value;
                     }
                 }
 

@@ -22,7 +22,7 @@ if [ ! -f run/server.crt ]; then
     openssl pkey -in run/api_key.pem -pubout -out run/api_key_public.pem
 fi
 cert-sync --quiet --user run/ca.crt >/dev/null
-for service in identity objectstorage iaas artifacts; do
+for service in identity objectstorage iaas artifacts loganalytics; do
     host="$service.$REGION.$DOMAIN"
     grep -q " $host\$" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
 done

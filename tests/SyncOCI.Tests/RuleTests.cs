@@ -77,19 +77,23 @@ namespace SyncOCI.Tests
         [InlineData("identity", "compartments", "", "", "name", "", "CompA,CompC")]
         [InlineData("iaas", "bootVolumes", "availabilityDomain", "", "displayName", "", "web-1 (Boot Volume),web-2 (Boot Volume)")]
         [InlineData("iaas", "privateIps", "subnet", "ApiVersion/resource/[nested-resource]", "displayName", "", "db-1-primary,web-1-primary")]
+        [InlineData("iaas", "privateIps", "subnet", "ApiVersion/resource/[nested-resource]", "displayName", "displayName=web-1-primary", "web-1-primary")]
+        // The namespaces shape asks the same URL once a compartment: the root and three more.
+        [InlineData("loganalytics", "logAnalyticsEntities", "namespaces", "ApiVersion/namespaces/[namespace]/resource", "name",
+            "OCI Api version=20200601|lifecycleState=ACTIVE", "web-1-host,web-1-host,web-1-host,web-1-host")]
         // "exports" lies in the compartment on the second page of compartments.
         [InlineData("objectstorage", "b", "", "n/[namespace]/b/compartment", "name", "", "backups,exports")]
         [InlineData("artifacts", "container/repositories", "", "", "displayName", "", "app/db,app/web")]
-        [InlineData("iaas", "instances", "", "", "displayName", "STOPPED", "db-1")]
-        public void EachRequestShapeGivesItsElements(string service, string resource, string parentList, string structure, string namePath, string lifecycleState, string names)
+        [InlineData("iaas", "instances", "", "", "displayName", "lifecycleState=STOPPED", "db-1")]
+        public void EachRequestShapeGivesItsElements(string service, string resource, string parentList, string structure, string namePath, string tags, string names)
         {
             using (var harness = new Harness())
             {
                 var configuration = NamedConfiguration(service, resource, parentList, structure, namePath);
-                if (lifecycleState != "")
+                // A seventeenth tag becomes a query parameter.
+                foreach (string tag in tags.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    // A seventeenth tag becomes a query parameter.
-                    configuration["TagValues"]["lifecycleState"] = lifecycleState;
+                    configuration["TagValues"][tag.Split('=')[0]] = tag.Split('=')[1];
                 }
                 var elements = harness.Sync(configuration, names.Split(',').Length);
                 Assert.Equal(names.Split(','), elements.Select(e => (string)e["Name"]).OrderBy(n => n, StringComparer.Ordinal));
