@@ -2,7 +2,8 @@
 # Starts the OCI stand-in (see Program.cs) on 127.0.0.1:443 for region us-test-1 and domain
 # oci.test. Once, it makes in run/: a CA, a server certificate for *.us-test-1.oci.test and an API
 # key pair (run/api_key.pem, PKCS#8). It trusts the CA for Mono, points the services' host names
-# at this machine, starts the stand-in in the background and waits until it answers.
+# at this machine, stops a stand-in that an earlier run left on 443, starts this one in the background
+# and waits until it answers.
 # Usage: stubs/oci/start.sh [data.json]   (default: stubs/oci/tenancy.json)
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -26,13 +27,22 @@ for service in identity objectstorage iaas artifacts loganalytics; do
     host="$service.$REGION.$DOMAIN"
     grep -q " $host\$" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
 done
-if ! curl -s -o /dev/null --cacert run/ca.crt "https://identity.$REGION.$DOMAIN/"; then
-    dotnet build -v q -o run/bin OciStub.csproj >/dev/null
-    OCI_STUB_DATA="$DATA" OCI_STUB_CERTS="$PWD/run" nohup dotnet run/bin/OciStub.dll > run/stub.log 2>&1 &
-    for _ in $(seq 60); do
-        curl -s -o /dev/null --cacert run/ca.crt "https://identity.$REGION.$DOMAIN/" && exit 0
-        sleep 1
-    done
-    echo "the OCI stand-in did not start; see stubs/oci/run/stub.log" >&2
-    exit 1
-fi
+dotnet build -v q -o run/bin OciStub.csproj >/dev/null
+# A stand-in that an earlier run left, from this checkout or another, holds 127.0.0.1:443 with its own
+# keys and data: stop it by its process id, and nothing else, then wait until the port is free.
+for pid in $(ss -ltnpH 'src 127.0.0.1:443' | grep -o 'pid=[0-9]*' | cut -d= -f2 | sort -u); do
+    if tr '\0' ' ' < "/proc/$pid/cmdline" | grep -Eq '^(\S*/)?dotnet \S*OciStub\.dll '; then
+        kill "$pid"
+    fi
+done
+for _ in $(seq 50); do
+    [ -z "$(ss -ltnH 'src 127.0.0.1:443')" ] && break
+    sleep 0.2
+done
+OCI_STUB_DATA="$DATA" OCI_STUB_CERTS="$PWD/run" nohup dotnet run/bin/OciStub.dll > run/stub.log 2>&1 &
+for _ in $(seq 60); do
+    curl -s -o /dev/null --cacert run/ca.crt "https://identity.$REGION.$DOMAIN/" && exit 0
+    sleep 1
+done
+echo "the OCI stand-in did not start; see stubs/oci/run/stub.log" >&2
+exit 1
