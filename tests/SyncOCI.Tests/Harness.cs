@@ -113,7 +113,8 @@ namespace SyncOCI.Tests
             };
         }
 
-        private static JObject Settings(string pairs, params string[] keys)
+        /// <summary>Tags with the given keys left empty, then the "Key=Value" pairs joined by '|'.</summary>
+        public static JObject Settings(string pairs, params string[] keys)
         {
             var tags = new JObject();
             foreach (string key in keys)

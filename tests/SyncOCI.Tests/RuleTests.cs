@@ -91,10 +91,7 @@ namespace SyncOCI.Tests
             {
                 var configuration = NamedConfiguration(service, resource, parentList, structure, namePath);
                 // A seventeenth tag becomes a query parameter.
-                foreach (string tag in tags.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
-                {
-                    configuration["TagValues"][tag.Split('=')[0]] = tag.Split('=')[1];
-                }
+                ((JObject)configuration["TagValues"]).Merge(Harness.Settings(tags));
                 var elements = harness.Sync(configuration, names.Split(',').Length);
                 Assert.Equal(names.Split(','), elements.Select(e => (string)e["Name"]).OrderBy(n => n, StringComparer.Ordinal));
             }
