@@ -78,31 +78,39 @@ namespace SyncOCI
             cm.logger.Log("INFO", "TimerManagerElapsed:start");
             // Stopped during the reload so a slow read cannot overlap the next tick.
             timerConfigManager.Stop();
-            ConfigManager c = new ConfigManager();
+            // The catch means a failed reload still reaches the restart below.
+            try
+            {
+                ConfigManager c = new ConfigManager();
 
-            cm.MAIN_DOMAIN = c.MAIN_DOMAIN;
-            cm.COMPARTMENT_VERSION = c.COMPARTMENT_VERSION;
-            cm.AVAILABILITYDOMAIN_VERSION = c.AVAILABILITYDOMAIN_VERSION;
-            cm.LOGGER_LEVEL = c.LOGGER_LEVEL;
-            cm.LOG_PULLER_INTERVAL_IN_MIN = c.LOG_PULLER_INTERVAL_IN_MIN;
-            cm.DELTA_TIMER_IN_MIN = c.DELTA_TIMER_IN_MIN;
-            cm.MQ_AUTH_TYPE = c.MQ_AUTH_TYPE;
-            cm.MQ_HOSTNAME = c.MQ_HOSTNAME;
-            cm.MQ_VIRTUALHOST = c.MQ_VIRTUALHOST;
-            cm.MQ_PORT = c.MQ_PORT;
-            cm.MQ_USERNAME = c.MQ_USERNAME;
-            cm.MQ_PASSWORD = c.MQ_PASSWORD;
-            cm.MQ_EXCHANGE_NAME = c.MQ_EXCHANGE_NAME;
-            cm.MQ_INTEGRATION_QUEUE_NAME = c.MQ_INTEGRATION_QUEUE_NAME;
-            cm.MQ_SYNCPROXY_QUEUE_NAME = c.MQ_SYNCPROXY_QUEUE_NAME;
-            cm.MQ_SYNCOCI_QUEUE_NAME = c.MQ_SYNCOCI_QUEUE_NAME;
-            cm.MQ_LOGPULLER_QUEUE_NAME = c.MQ_LOGPULLER_QUEUE_NAME;
-            cm.MQ_INTEGRATION_ROUTING_KEY = c.MQ_INTEGRATION_ROUTING_KEY;
-            cm.MQ_SYNCPROXY_ROUTING_KEY = c.MQ_SYNCPROXY_ROUTING_KEY;
-            cm.MQ_SYNCOCI_ROUTING_KEY = c.MQ_SYNCOCI_ROUTING_KEY;
-            cm.MQ_LOGPULLER_ROUTING_KEY = c.MQ_LOGPULLER_ROUTING_KEY;
-            cm.LICENSE = c.LICENSE;
-            cm.CONNECTIONS = c.CONNECTIONS;
+                cm.MAIN_DOMAIN = c.MAIN_DOMAIN;
+                cm.COMPARTMENT_VERSION = c.COMPARTMENT_VERSION;
+                cm.AVAILABILITYDOMAIN_VERSION = c.AVAILABILITYDOMAIN_VERSION;
+                cm.LOGGER_LEVEL = c.LOGGER_LEVEL;
+                cm.LOG_PULLER_INTERVAL_IN_MIN = c.LOG_PULLER_INTERVAL_IN_MIN;
+                cm.DELTA_TIMER_IN_MIN = c.DELTA_TIMER_IN_MIN;
+                cm.MQ_AUTH_TYPE = c.MQ_AUTH_TYPE;
+                cm.MQ_HOSTNAME = c.MQ_HOSTNAME;
+                cm.MQ_VIRTUALHOST = c.MQ_VIRTUALHOST;
+                cm.MQ_PORT = c.MQ_PORT;
+                cm.MQ_USERNAME = c.MQ_USERNAME;
+                cm.MQ_PASSWORD = c.MQ_PASSWORD;
+                cm.MQ_EXCHANGE_NAME = c.MQ_EXCHANGE_NAME;
+                cm.MQ_INTEGRATION_QUEUE_NAME = c.MQ_INTEGRATION_QUEUE_NAME;
+                cm.MQ_SYNCPROXY_QUEUE_NAME = c.MQ_SYNCPROXY_QUEUE_NAME;
+                cm.MQ_SYNCOCI_QUEUE_NAME = c.MQ_SYNCOCI_QUEUE_NAME;
+                cm.MQ_LOGPULLER_QUEUE_NAME = c.MQ_LOGPULLER_QUEUE_NAME;
+                cm.MQ_INTEGRATION_ROUTING_KEY = c.MQ_INTEGRATION_ROUTING_KEY;
+                cm.MQ_SYNCPROXY_ROUTING_KEY = c.MQ_SYNCPROXY_ROUTING_KEY;
+                cm.MQ_SYNCOCI_ROUTING_KEY = c.MQ_SYNCOCI_ROUTING_KEY;
+                cm.MQ_LOGPULLER_ROUTING_KEY = c.MQ_LOGPULLER_ROUTING_KEY;
+                cm.LICENSE = c.LICENSE;
+                cm.CONNECTIONS = c.CONNECTIONS;
+            }
+            catch (Exception ex)
+            {
+                cm.logger.Log("ERROR", "When config timer elapsed: " + ex.Message + " | " + ex.StackTrace);
+            }
 
             timerConfigManager.Start();
         }
@@ -239,9 +247,9 @@ namespace SyncOCI
                 }
                 else
                 {
-                    // An empty setting is only logged; nextTime stays at the second DateTime.Now
-                    // read, so the interval comes out close to zero.
+                    // An empty setting is only logged, and the next pass comes one hour from now.
                     cm.logger.Log("ERROR", "TimeExec: DELTA_TIMER_IN_MIN value is empty in .config file setup");
+                    nextTime = lastTime.AddHours(1);
                 }
 
                 TimeSpan ts = nextTime.Subtract(lastTime);

@@ -66,8 +66,8 @@ namespace SyncOCI.Core
             configFile = INSTALLATION_PATH + @"\syncoci.config";
             connOCIFile = INSTALLATION_PATH + @"\ociconnection.config";
             configFileInternal = INSTALLATION_PATH + @"\internal.config";
-            // The logger is still null while the config file is read, so a failure inside OpenFile
-            // throws again from its catch block instead of being logged.
+            // The logger is still null while the config file is read, so OpenFile logs a failure
+            // through an ERROR-level logger on the same logs folder.
             OpenFile(configFile, 1);
 
             // Runs before the logger exists and has no catch, so a missing or malformed connection
@@ -87,35 +87,35 @@ namespace SyncOCI.Core
         {
             try
             {
-                // An exception thrown while reading skips Close, so the reader stays open until it
-                // is collected.
-                StreamReader sr = new StreamReader(file);
-                String line = sr.ReadLine();
-                while (line != null)
+                // The using block closes the reader even when reading throws.
+                using (StreamReader sr = new StreamReader(file))
                 {
-                    line = line.Trim();
-                    if (procesLineMethod == 1)
+                    String line = sr.ReadLine();
+                    while (line != null)
                     {
-                        ProcessLine(line);
+                        line = line.Trim();
+                        if (procesLineMethod == 1)
+                        {
+                            ProcessLine(line);
+                        }
+                        line = sr.ReadLine();
                     }
-                    line = sr.ReadLine();
+                    sr.Close();
                 }
-                sr.Close();
             }
             catch (Exception e)
             {
-                logger.Log("ERROR", "When opening configuration file: " + e.Message + " | " + e.StackTrace);
+                (logger ?? new Logger(INSTALLATION_PATH + @"\logs\", DELETE_OLDER_THAN_DAYS, VERSION, "ERROR")).Log("ERROR", "When opening configuration file: " + e.Message + " | " + e.StackTrace);
             }
         }
 
         private void ProcessLine(String line)
         {
             // Lines are trimmed before this point, so indented comments and whitespace-only lines
-            // are skipped too.
-            if (!line.Equals("") && !line.StartsWith("#"))
+            // are skipped too, and so is a line with no '='.
+            if (!line.Equals("") && !line.StartsWith("#") && line.Contains("="))
             {
-                // The limit of 2 keeps any later '=' inside the value, so "A = x=y" gives "x=y". A
-                // line with no '=' makes fields[1] throw.
+                // The limit of 2 keeps any later '=' inside the value, so "A = x=y" gives "x=y".
                 string[] fields = line.Split(new[] { '=' }, 2);
                 string fieldName = fields[0];
                 string fieldValue = fields[1];
@@ -232,8 +232,8 @@ namespace SyncOCI.Core
             foreach (var line in oldLines)
             {
                 // These lines are not trimmed first, so an indented '#' line is parsed as a
-                // setting, unlike in ProcessLine.
-                if (!line.Equals("") && !line.StartsWith("#"))
+                // setting, unlike in ProcessLine; a line with no '=' is skipped, as there.
+                if (!line.Equals("") && !line.StartsWith("#") && line.Contains("="))
                 {
                     string[] fields = line.Split(new[] { '=' }, 2);
                     string fieldName = fields[0];

@@ -45,9 +45,14 @@ namespace SyncOCI.Core
                 return;
             }
 
-            // Hex doubles the size: a 1,000-byte zip becomes 2,000 characters. A null from the zip
-            // step makes BitConverter throw here.
-            string ddBinContent = BitConverter.ToString(ZipPreparationDB(startPath, zipPath)).Replace("-", "");
+            // A null from the zip step, which has logged its error, ends the request here.
+            byte[] zipContent = ZipPreparationDB(startPath, zipPath);
+            if (zipContent == null)
+            {
+                return;
+            }
+            // Hex doubles the size: a 1,000-byte zip becomes 2,000 characters.
+            string ddBinContent = BitConverter.ToString(zipContent).Replace("-", "");
 
 
             string logPullerModel = JsonConvert.SerializeObject(new LogPullerModel()

@@ -11,6 +11,7 @@ using System.Net.Http.Headers;
 using System.Diagnostics;
 using SyncOCI.Model;
 using System.IO;
+using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
@@ -120,14 +121,14 @@ namespace SyncOCI.Core
                         List<List<string>> nestedResponses = GetNestedResponseList(ociParentList, tempService, ociRegion, ociDomain, tempApiVersion, tempResource, null, null, apiKeyId, privateKey);
                         Dictionary<string, string> nestedFilterDict = GetNestedFilterDict(nestedResponses);
 
-                        // Issues one request per subnet. The dictionary key is the subnet display
-                        // name, and only the OCID value goes into the URL. With the
+                        // Issues one request per subnet. The dictionary key is the subnet OCID,
+                        // which goes into the URL, and the value its display name. With the
                         // "ApiVersion/resource/[nested-resource]" structure the URL ends in
                         // "?" + the parent list, so "subnetId=<ocid>" comes first in the query and
                         // the additional parameters after it.
                         foreach (KeyValuePair<string, string> item in nestedFilterDict)
                         {
-                            string tempOciRequestUrl = CreateOCIRequestUrl(ociService, ociRegion, ociDomain, ociApiVersion, ociResource, ociParentList + "Id=" + item.Value, ociRequestStructure, null, additionalparameters);
+                            string tempOciRequestUrl = CreateOCIRequestUrl(ociService, ociRegion, ociDomain, ociApiVersion, ociResource, ociParentList + "Id=" + item.Key, ociRequestStructure, null, additionalparameters);
                             responseBody = MakesTheUrlQuery(tempOciRequestUrl, apiKeyId, privateKey);
                             if (responseBody != null && responseBody.Count > 0)
                             {
@@ -203,7 +204,8 @@ namespace SyncOCI.Core
                     {
                         if (!string.IsNullOrWhiteSpace(responseBody))
                         {
-                            if (responseBody.Contains("items"))
+                            // An object body holds its list under items; an array body is the list.
+                            if (responseBody.TrimStart().StartsWith("{"))
                             {
                                 dynamic groupResponseParse = JsonConvert.DeserializeObject(responseBody);
 
@@ -264,8 +266,8 @@ namespace SyncOCI.Core
         }
 
         /// <summary>
-        /// Maps display name to OCID for every element of every page body. A repeated
-        /// display name makes Add throw, and then the whole method returns null.
+        /// Maps OCID to display name for every element of every page body, so elements that share
+        /// a display name each keep their own entry.
         /// </summary>
         public Dictionary<string, string> GetNestedFilterDict(List<List<string>> nestedResources)
         {
@@ -282,7 +284,7 @@ namespace SyncOCI.Core
                         {
                             string id = (string)item.SelectToken("$.id");
                             string name = (string)item.SelectToken("$.displayName");
-                            nestedFilterDict.Add(name, id);
+                            nestedFilterDict.Add(id, name);
                         }
                     }
                 }
@@ -736,8 +738,9 @@ namespace SyncOCI.Core
             }
         }
         /// <summary>
-        /// Accepts only a PEM that yields RSA private CRT parameters. Any other object that
-        /// ReadObject returns causes an InvalidOperationException.
+        /// Accepts a PEM that yields RSA private CRT parameters, alone (PKCS#8) or as the private
+        /// half of a key pair (traditional RSA). Any other object that ReadObject returns causes an
+        /// InvalidOperationException.
         /// </summary>
         private RSAParameters GetRsaParametersFromPem(string privateKeyPem)
         {
@@ -747,7 +750,12 @@ namespace SyncOCI.Core
             {
                 PemReader pemReader = new PemReader(reader);
 
-                if (pemReader.ReadObject() is RsaPrivateCrtKeyParameters rsaPrivateCrtKeyParams)
+                object pemObject = pemReader.ReadObject();
+                if (pemObject is AsymmetricCipherKeyPair keyPair)
+                {
+                    pemObject = keyPair.Private;
+                }
+                if (pemObject is RsaPrivateCrtKeyParameters rsaPrivateCrtKeyParams)
                 {
                     return DotNetUtilities.ToRSAParameters(rsaPrivateCrtKeyParams);
                 }

@@ -842,7 +842,10 @@ namespace SyncOCI.Core
                                 if (answerTagged != null)
                                 {
                                     cm.logger.Log("DEBUG", "TEST10-answer is: " + answerTagged);
-                                    var dateOnRow = System.DateTime.Parse(answerTagged);
+                                    // A Unix timestamp given as a number counts seconds since 1970 UTC.
+                                    var dateOnRow = (dataTypeValueInTagValue == "Unix timestamp" && long.TryParse(answerTagged, out long unixSeconds))
+                                        ? System.DateTimeOffset.FromUnixTimeSeconds(unixSeconds).LocalDateTime
+                                        : System.DateTime.Parse(answerTagged);
                                     if (storeInNotesValueInTagValue == "True")
                                     {
                                         tagValue.Notes = prefixValueInTagValue + dateOnRow.ToString(dateFormatTaggedValueInTagValue) + suffixValueInTagValue;

@@ -72,6 +72,11 @@ namespace SyncOCI.Tests
             Assert.Equal("45", cm.DELTA_TIMER_IN_MIN);
             Assert.Equal("ProxyQueue", cm.MQ_SYNCPROXY_QUEUE_NAME);
             Assert.Equal("ZenrorioHUB_SyncProxy", cm.MQ_SYNCPROXY_ROUTING_KEY);
+
+            File.Delete(Path.Combine(Harness.Folder, "syncoci.config"));
+            long logStart = new FileInfo(Harness.LogFile).Length;
+            Assert.Null(new ConfigManager().LOGGER_LEVEL);
+            Assert.Contains("[ERROR]: When opening configuration file: Could not find file", File.ReadAllText(Harness.LogFile).Substring((int)logStart));
         }
 
         [Fact]
@@ -131,6 +136,8 @@ namespace SyncOCI.Tests
 
                 DateTime next = new DateTime(before.Year, before.Month, before.Day, before.Hour, 25, 10).AddHours(1);
                 Assert.InRange(timerMain.Interval, (next - after).TotalMilliseconds, (next - before).TotalMilliseconds);
+                harness.cm.DELTA_TIMER_IN_MIN = "";
+                Assert.InRange((double)Harness.Call(service, "TimeExec"), 3599000, 3600000);
                 harness.cm.DELTA_TIMER_IN_MIN = "60";
                 Assert.ThrowsAny<Exception>(() => Harness.Call(service, "TimeExec"));
             }
@@ -186,6 +193,12 @@ namespace SyncOCI.Tests
                     Assert.Contains(Path.GetFileName(Harness.LogFile), archive.Entries.Select(e => e.Name));
                     Assert.Equal(Directory.GetFiles(Path.Combine(Harness.Folder, "logs")).Length, archive.Entries.Count);
                 }
+
+                Directory.Delete(Path.Combine(Harness.Folder, "tmp"), true);
+                harness.Send(new JObject { ["MessageType"] = 2, ["ProductName"] = "SyncOCI", ["ObjectID"] = 8 });
+                Assert.True(harness.Logged("Exception-ZipPreparationDB"));
+                Assert.False(harness.Logged("ReaderSyncConfiguration-Exception", 1));
+                Assert.Empty(harness.Read(harness.cm.MQ_LOGPULLER_QUEUE_NAME, 1, 0));
             }
         }
 

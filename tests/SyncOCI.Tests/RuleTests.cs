@@ -1,5 +1,9 @@
 using Newtonsoft.Json.Linq;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.OpenSsl;
+using SyncOCI.Core;
 using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -76,6 +80,7 @@ namespace SyncOCI.Tests
         [InlineData("identity", "availabilityDomains", "", "", "name", "", "Test:US-TEST-1-AD-1,Test:US-TEST-1-AD-2")]
         [InlineData("identity", "compartments", "", "", "name", "", "CompA,CompC")]
         [InlineData("iaas", "bootVolumes", "availabilityDomain", "", "displayName", "", "web-1 (Boot Volume),web-2 (Boot Volume)")]
+        // Two subnets, in CompA and CompC, share the name public-subnet.
         [InlineData("iaas", "privateIps", "subnet", "ApiVersion/resource/[nested-resource]", "displayName", "", "db-1-primary,web-1-primary")]
         [InlineData("iaas", "privateIps", "subnet", "ApiVersion/resource/[nested-resource]", "displayName", "displayName=web-1-primary", "web-1-primary")]
         // The namespaces shape asks the same URL once a compartment: the root and three more.
@@ -85,6 +90,8 @@ namespace SyncOCI.Tests
         [InlineData("objectstorage", "b", "", "n/[namespace]/b/compartment", "name", "", "backups,exports")]
         [InlineData("artifacts", "container/repositories", "", "", "displayName", "", "app/db,app/web")]
         [InlineData("iaas", "instances", "", "", "displayName", "lifecycleState=STOPPED", "db-1")]
+        // An array body whose text holds the word items.
+        [InlineData("iaas", "volumeGroups", "", "", "displayName", "", "line-items")]
         public void EachRequestShapeGivesItsElements(string service, string resource, string parentList, string structure, string namePath, string tags, string names)
         {
             using (var harness = new Harness())
@@ -107,6 +114,19 @@ namespace SyncOCI.Tests
         }
 
         [Fact]
+        public void TraditionalRsaKeySignsAsItsPkcs8Form()
+        {
+            Harness.WriteSettings();
+            var ocim = new OCIManager(new ConfigManager());
+            string pkcs8 = File.ReadAllText(Path.Combine(Harness.StubRun, "api_key.pem"));
+            var traditional = new StringWriter();
+            new PemWriter(traditional).WriteObject((AsymmetricKeyParameter)new PemReader(new StringReader(pkcs8)).ReadObject());
+            Assert.StartsWith("-----BEGIN RSA PRIVATE KEY-----", traditional.ToString());
+            string url = "https://iaas.us-test-1.oci.test/20160918/instances?compartmentId=" + Harness.Tenancy, date = DateTime.UtcNow.ToString("r");
+            Assert.Equal(ocim.GenerateSignature(url, "key", pkcs8, date), ocim.GenerateSignature(url, "key", traditional.ToString(), date));
+        }
+
+        [Fact]
         public void TagsAreConvertedByTheirSettings()
         {
             using (var harness = new Harness())
@@ -116,6 +136,7 @@ namespace SyncOCI.Tests
                     Harness.Connection("shapeConfig.ocpus", "Ocpus", "Data type=String|Decimal separator=.|Date format=x", "Decimal separator=,"),
                     Harness.Connection("timeCreated", "Created", "Data type=String|Date format=x", "Date format=yyyy/MM/dd"),
                     Harness.Connection("timeCreated", "Day", "Data type=Date", "Date format=dd-MM-yyyy"),
+                    Harness.Connection("timeEpoch", "Epoch day", "Data type=Unix timestamp", "Date format=dd-MM-yyyy"),
                     Harness.Connection("shape", "Shape", target: "Store in notes=True|Is primary key=True|Compare primary key with=LIKE"),
                     Harness.Connection("shapeConfig.price", "Price", "Currency symbol=$", "Is primary key=True|Compare primary key with=>"),
                     Harness.Connection("agentConfig.pluginsConfig[n].name", "Plugins", "List separator=;"),
@@ -127,6 +148,7 @@ namespace SyncOCI.Tests
                 Assert.Equal("1,5", tags["Ocpus"]);
                 Assert.Equal("2024/03/05", tags["Created"]);
                 Assert.Equal("05-03-2024", tags["Day"]);
+                Assert.Equal("05-03-2024", tags["Epoch day"]);
                 Assert.Null(tags["Shape"]);
                 Assert.Equal("VM.Standard.E4.Flex", (string)web1["TagValues"].Single(t => (string)t["Tag"] == "Shape")["Notes"]);
                 Assert.Equal("12.50", tags["Price"]);
