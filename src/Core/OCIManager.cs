@@ -420,7 +420,7 @@ namespace SyncOCI.Core
                     string tempRequestUri = requestUri;
                     if (!string.IsNullOrEmpty(nextPage))
                     {
-                        tempRequestUri += $"&page={nextPage}";
+                        tempRequestUri += (tempRequestUri.Contains("?") ? "&" : "?") + $"page={nextPage}";
                     }
 
                     // The signature must be recomputed for each page because the page token

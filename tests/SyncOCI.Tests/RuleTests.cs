@@ -86,6 +86,9 @@ namespace SyncOCI.Tests
         // The namespaces shape asks the same URL once a compartment: the root and three more.
         [InlineData("loganalytics", "logAnalyticsEntities", "namespaces", "ApiVersion/namespaces/[namespace]/resource", "name",
             "OCI Api version=20200601|lifecycleState=ACTIVE", "web-1-host,web-1-host,web-1-host,web-1-host")]
+        // With no query, the second of the two pages is asked for with '?page='.
+        [InlineData("loganalytics", "logAnalyticsEntities", "namespaces", "ApiVersion/namespaces/[namespace]/resource", "name", "OCI Api version=20200601",
+            "db-1-host,db-1-host,db-1-host,db-1-host,old-host,old-host,old-host,old-host,web-1-host,web-1-host,web-1-host,web-1-host")]
         // "exports" lies in the compartment on the second page of compartments.
         [InlineData("objectstorage", "b", "", "n/[namespace]/b/compartment", "name", "", "backups,exports")]
         [InlineData("artifacts", "container/repositories", "", "", "displayName", "", "app/db,app/web")]
