@@ -300,9 +300,13 @@ namespace SyncOCI.Core
 
        
 
+        /// <summary>
+        /// An empty path stays empty, so SyncOCIMain.GetConnectionData reports the missing
+        /// PRIVATE_KEY at sync time.
+        /// </summary>
         private string GetPrivateKey(string pemFilePath)
         {
-            return File.ReadAllText(pemFilePath);
+            return string.IsNullOrEmpty(pemFilePath) ? pemFilePath : File.ReadAllText(pemFilePath);
            
         }
 

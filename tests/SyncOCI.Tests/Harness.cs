@@ -56,7 +56,7 @@ namespace SyncOCI.Tests
         /// <summary>
         /// Writes the settings files that ConfigManager reads from the test output folder; later
         /// lines in extra override the base ones. Connections: TestTenancy signs with the key the
-        /// stand-in knows, WrongKey with another one, NoFingerprint lacks its fingerprint.
+        /// stand-in knows, WrongKey with another one, NoFingerprint lacks its fingerprint, NoPrivateKey its key path.
         /// </summary>
         public static void WriteSettings(string extra = "")
         {
@@ -73,6 +73,7 @@ namespace SyncOCI.Tests
                     new { NAME = "TestTenancy", TENANCY_OCID = Tenancy, USER_OCID = user, FINGERPRINT = fingerprint, PRIVATE_KEY = Path.Combine(StubRun, "api_key.pem") },
                     new { NAME = "WrongKey", TENANCY_OCID = Tenancy, USER_OCID = user, FINGERPRINT = fingerprint, PRIVATE_KEY = Path.Combine(StubRun, "server.key") },
                     new { NAME = "NoFingerprint", TENANCY_OCID = Tenancy, USER_OCID = user, FINGERPRINT = "", PRIVATE_KEY = Path.Combine(StubRun, "api_key.pem") },
+                    new { NAME = "NoPrivateKey", TENANCY_OCID = Tenancy, USER_OCID = user, FINGERPRINT = fingerprint, PRIVATE_KEY = "" },
                 }
             }));
         }

@@ -51,6 +51,7 @@ namespace SyncOCI.Tests
                 AssertStopped(harness, repeatedLevel, "HierarchyValidator = False");
                 AssertTagStops(harness, "Identity name", "Unknown", "'Unknown'");
                 AssertTagStops(harness, "Identity name", "NoFingerprint", "Please fill: 'FINGERPRINT' in ociconnection.config for 'NoFingerprint'");
+                AssertTagStops(harness, "Identity name", "NoPrivateKey", "Please fill: 'PRIVATE_KEY' in ociconnection.config for 'NoPrivateKey'");
             }
         }
 
