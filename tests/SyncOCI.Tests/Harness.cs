@@ -56,7 +56,8 @@ namespace SyncOCI.Tests
         /// <summary>
         /// Writes the settings files that ConfigManager reads from the test output folder; later
         /// lines in extra override the base ones. Connections: TestTenancy signs with the key the
-        /// stand-in knows, WrongKey with another one, NoFingerprint lacks its fingerprint, NoPrivateKey its key path.
+        /// stand-in knows, WrongKey with another one, NoFingerprint lacks its fingerprint,
+        /// NoPrivateKey its key path.
         /// </summary>
         public static void WriteSettings(string extra = "")
         {
