@@ -100,7 +100,6 @@ namespace SyncOCI.Core
                         }
                         line = sr.ReadLine();
                     }
-                    sr.Close();
                 }
             }
             catch (Exception e)
