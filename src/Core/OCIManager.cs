@@ -37,10 +37,7 @@ namespace SyncOCI.Core
             cm.logger.Log("DEBUG", "start GetResponse", 0);
             try
             {
-                Dictionary<string, string> tagValues = modelSyncConfig.TagValues;
-
-                object response = ProcessRequestsByParentType(tagValues, apiKeyId, privateKey, tenancyOcid);
-                return response;
+                return ProcessRequestsByParentType(modelSyncConfig.TagValues, apiKeyId, privateKey, tenancyOcid);
             }
             catch (Exception ex)
             {
@@ -138,13 +135,11 @@ namespace SyncOCI.Core
                     }
                     else
                     {
-                        List<string> tempCompartmentIds;
                         // The compartment list already contains the tenancy root as its first
                         // entry, so root resources are covered as well as child compartments.
-                        tempCompartmentIds = cm.COMPARTMENTIDS;
 
                         //1er y 2do TIPO DE SINCRONIZACION A EJECUTAR: RECURSOS RAIZ (COmpartamento RAIZ) Y LOS HIJOS O TERCIARIOS EN SUS DIVERSOS COMPARTIMENTOS O DOMINIOS (1,2)
-                        foreach (string compartmentId in tempCompartmentIds)
+                        foreach (string compartmentId in cm.COMPARTMENTIDS)
                         {
                             string requestUri = CreateOCIRequestUrl(ociService, ociRegion, ociDomain, ociApiVersion, ociResource, ociParentList, ociRequestStructure, compartmentId, additionalparameters);
 
@@ -538,7 +533,6 @@ namespace SyncOCI.Core
                 string ociResource = "availabilityDomains";
                 string ociDomain = cm.MAIN_DOMAIN;
                 string ociApiVersion = cm.AVAILABILITYDOMAIN_VERSION;
-                Dictionary<string, string> additionalParameters = new Dictionary<string, string>();
 
                 string requestUri = CreateOCIRequestUrl(ociService, region, ociDomain, ociApiVersion, ociResource, null, null, tenancyOcid, null);
 
@@ -577,9 +571,8 @@ namespace SyncOCI.Core
                 List<string> responseBody = MakesTheUrlQuery(ociRequestUridomain, apiKeyId, privateKey);
 
                 dynamic jsonObject = JsonConvert.DeserializeObject(responseBody[0]);
-                string namespaceName = (string)jsonObject;
 
-                return namespaceName;
+                return (string)jsonObject;
             }
             catch (Exception e)
             {
