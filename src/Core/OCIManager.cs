@@ -34,14 +34,14 @@ namespace SyncOCI.Core
         /// </summary>
         public object GetResponse(SyncConfiguration modelSyncConfig, string apiKeyId, string privateKey, string tenancyOcid)
         {
-            cm.logger.Log("DEBUG", "start GetResponse", 0);
+            cm.logger.Log("DEBUG", "start GetResponse");
             try
             {
                 return ProcessRequestsByParentType(modelSyncConfig.TagValues, apiKeyId, privateKey, tenancyOcid);
             }
             catch (Exception ex)
             {
-                cm.logger.Log("ERROR", "GetResponse General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]", 0);
+                cm.logger.Log("ERROR", "GetResponse General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]");
                 return null;
             }
 
@@ -64,7 +64,7 @@ namespace SyncOCI.Core
         /// </summary>
         private object ProcessRequestsByParentType(Dictionary<string, string> tagValues, string apiKeyId, string privateKey, string tenancyOcid)
         {
-            cm.logger.Log("DEBUG", "start ProcessRequestsByParentType", 0);
+            cm.logger.Log("DEBUG", "start ProcessRequestsByParentType");
             List<List<string>> responseBodyList = new List<List<string>>();
             List<string> responseBody = new List<string>();
             Dictionary<string, string> additionalparameters = null;
@@ -177,7 +177,7 @@ namespace SyncOCI.Core
             }
             catch (Exception ex)
             {
-                cm.logger.Log("ERROR", "ProcessRequestsByParentType General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]", 0);
+                cm.logger.Log("ERROR", "ProcessRequestsByParentType General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]");
                 return null;
             }
         }
@@ -187,7 +187,7 @@ namespace SyncOCI.Core
         /// </summary>
         private object FlattenAndParseResources(List<List<string>> responseBodyList)
         {
-            cm.logger.Log("DEBUG", "start FlattenAndParseResources", 0);
+            cm.logger.Log("DEBUG", "start FlattenAndParseResources");
             try
             {
                 JArray allItems = new JArray();
@@ -229,7 +229,7 @@ namespace SyncOCI.Core
             }
             catch (Exception ex)
             {
-                cm.logger.Log("ERROR", "FlattenAndParseResources General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]", 0);
+                cm.logger.Log("ERROR", "FlattenAndParseResources General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]");
                 return null;
             }
 
@@ -266,7 +266,7 @@ namespace SyncOCI.Core
         /// </summary>
         public Dictionary<string, string> GetNestedFilterDict(List<List<string>> nestedResources)
         {
-            cm.logger.Log("DEBUG", "start GetNestedFilterDict", 0);
+            cm.logger.Log("DEBUG", "start GetNestedFilterDict");
             try
             {
                 Dictionary<string, string> nestedFilterDict = new Dictionary<string, string>();
@@ -287,7 +287,7 @@ namespace SyncOCI.Core
             }
             catch (Exception ex)
             {
-                cm.logger.Log("ERROR", "GetNestedFilterDict General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]", 0);
+                cm.logger.Log("ERROR", "GetNestedFilterDict General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]");
                 return null;
             }
 
@@ -299,7 +299,7 @@ namespace SyncOCI.Core
         /// </summary>
         public List<List<string>> GetNestedResponseList(string attributeToList, string ociService, string ociRegion, string ociDomain, string ociApiVersion, string ociResource, string ociParentList, string ociRequestStructure, string apiKeyId, string privateKey)
         {
-            cm.logger.Log("DEBUG", "start GetNestedResponseList", 0);
+            cm.logger.Log("DEBUG", "start GetNestedResponseList");
             List<string> responseBody = new List<string>();
             List<List<string>> responseBodyList = new List<List<string>>();
             try
@@ -320,7 +320,7 @@ namespace SyncOCI.Core
             }
             catch (Exception ex)
             {
-                cm.logger.Log("ERROR", "GetNestedResponseList General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]", 0);
+                cm.logger.Log("ERROR", "GetNestedResponseList General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]");
                 return null;
             }
 
@@ -332,13 +332,13 @@ namespace SyncOCI.Core
         /// </summary>
         public void ResetOciPrerequisitesResources(ref Stopwatch timeMeasure, string ociRegion, string tenancyOcid, string apiKeyId, string privateKey)
         {
-            cm.logger.Log("DEBUG", "Start ResetOciPrerequisitesResources ", 0);
+            cm.logger.Log("DEBUG", "Start ResetOciPrerequisitesResources ");
             //Parametro del tiempo minimo que esperaremos para renovar los HardData
             int hoursElapse = 24;
 
             try
             {
-                cm.logger.Log("DEBUG", "timeMeasure.Elapsed.TotalHours: " + timeMeasure.Elapsed.TotalHours.ToString(), 0);
+                cm.logger.Log("DEBUG", "timeMeasure.Elapsed.TotalHours: " + timeMeasure.Elapsed.TotalHours.ToString());
                 if (timeMeasure.Elapsed.TotalHours >= hoursElapse)
                 {
                     cm.AVAILABILITYDOMAINS = GetAvailabilityDomains(ociRegion, tenancyOcid, apiKeyId, privateKey);
@@ -355,14 +355,14 @@ namespace SyncOCI.Core
                     {
                         timeMeasure.Reset();
                         timeMeasure.Start();
-                        cm.logger.Log("DEBUG", "ResetOciPrerequisitesResources: Se volvierón a cargar los recursos de prerequisito", 0);
+                        cm.logger.Log("DEBUG", "ResetOciPrerequisitesResources: Se volvierón a cargar los recursos de prerequisito");
                     }
                 }
 
             }
             catch (Exception ex)
             {
-                cm.logger.Log("ERROR", "ResetOciPrerequisitesResources-Exception: " + ex, 0);
+                cm.logger.Log("ERROR", "ResetOciPrerequisitesResources-Exception: " + ex);
             }
         }
 
@@ -373,7 +373,7 @@ namespace SyncOCI.Core
         /// </summary>
         private Dictionary<string, string> GetAdditionalParameters(Dictionary<string, string> tagValues)
         {
-            cm.logger.Log("DEBUG", "Start GetAdditionalParameters ", 0);
+            cm.logger.Log("DEBUG", "Start GetAdditionalParameters ");
             string[] excludeAttributes = new string[] { "Synchronize every", "Synchronize units", "Last read at", "Read data only after", "Main package", "Object Type", "Stereotype", "Identity name", "OCI Api version", "OCI Domain", "OCI Parent List", "OCI Region", "OCI Request Structure", "OCI Resource", "OCI Service", "Sync timestamp tag", "JSONata expression 1", "JSONata expression 2", "JSONata expression 3", "Is active" };
             Dictionary<string, string> additionalparameters = new Dictionary<string, string>();
             try
@@ -389,7 +389,7 @@ namespace SyncOCI.Core
             }
             catch (Exception ex)
             {
-                cm.logger.Log("ERROR", "GetAdditionalParameters-Exception: " + ex, 0);
+                cm.logger.Log("ERROR", "GetAdditionalParameters-Exception: " + ex);
             }
 
             return additionalparameters;
@@ -401,7 +401,7 @@ namespace SyncOCI.Core
         /// </summary>
         private List<string> MakesTheUrlQuery(string requestUri, string apiKeyId, string privateKey)
         {
-            cm.logger.Log("DEBUG", "Start MakesTheUrlQuery", 0);
+            cm.logger.Log("DEBUG", "Start MakesTheUrlQuery");
             List<string> responseBody = new List<string>();
             try
             {
@@ -437,20 +437,20 @@ namespace SyncOCI.Core
 
                         if (responseBodyAsText != "[]" && responseBodyAsText != "{\"items\":[]}" && responseBodyAsText.Count() > 0)
                         {
-                            cm.logger.Log("INFO", "Response was obtained for request Uri: " + tempRequestUri, 0);
+                            cm.logger.Log("INFO", "Response was obtained for request Uri: " + tempRequestUri);
                             responseBody.Add(responseBodyAsText);
                         }
                         else
                         {
-                            cm.logger.Log("INFO", "Response is [] for request Uri: " + tempRequestUri, 0);
+                            cm.logger.Log("INFO", "Response is [] for request Uri: " + tempRequestUri);
                         }
                     }
                     else
                     {
-                        cm.logger.Log("ERROR", "MakesTheUrlQuery-Error: Error in request to " + response.ReasonPhrase, 0);
-                        cm.logger.Log("ERROR", $"MakesTheUrlQuery-Status Code: {response.StatusCode}", 0);
+                        cm.logger.Log("ERROR", "MakesTheUrlQuery-Error: Error in request to " + response.ReasonPhrase);
+                        cm.logger.Log("ERROR", $"MakesTheUrlQuery-Status Code: {response.StatusCode}");
                         string errorBody = response.Content.ReadAsStringAsync().Result;
-                        cm.logger.Log("ERROR", "MakesTheUrlQuery-Response Body: " + errorBody + " ", 0);
+                        cm.logger.Log("ERROR", "MakesTheUrlQuery-Response Body: " + errorBody + " ");
                         return null;
                     }
 
@@ -461,15 +461,15 @@ namespace SyncOCI.Core
             }
             catch (HttpRequestException e)
             {
-                cm.logger.Log("ERROR", "MakesTheUrlQuery-Error: HTTP Request Error in MakesTheUrlQuery: " + e.Message, 0);
+                cm.logger.Log("ERROR", "MakesTheUrlQuery-Error: HTTP Request Error in MakesTheUrlQuery: " + e.Message);
             }
             catch (TaskCanceledException e)
             {
-                cm.logger.Log("ERROR", "MakesTheUrlQuery-Error: Request was canceled in MakesTheUrlQuery: " + e.Message, 0);
+                cm.logger.Log("ERROR", "MakesTheUrlQuery-Error: Request was canceled in MakesTheUrlQuery: " + e.Message);
             }
             catch (Exception e)
             {
-                cm.logger.Log("ERROR", "MakesTheUrlQuery-Error: An unexpected error occurred in MakesTheUrlQuery: " + e.Message, 0);
+                cm.logger.Log("ERROR", "MakesTheUrlQuery-Error: An unexpected error occurred in MakesTheUrlQuery: " + e.Message);
             }
 
             return null;
@@ -480,7 +480,7 @@ namespace SyncOCI.Core
         /// </summary>
         private List<string> GetCompartmentsId(string region, string tenancyOcid, string apiKeyId, string privateKey)
         {
-            cm.logger.Log("DEBUG", "Start GetCompartmentsId", 0);
+            cm.logger.Log("DEBUG", "Start GetCompartmentsId");
             try
             {
                 string ociService = "identity";
@@ -514,7 +514,7 @@ namespace SyncOCI.Core
             }
             catch (Exception e)
             {
-                cm.logger.Log("ERROR", "GetCompartmentsId-Exception: " + e, 0);
+                cm.logger.Log("ERROR", "GetCompartmentsId-Exception: " + e);
                 return null;
             }
 
@@ -526,7 +526,7 @@ namespace SyncOCI.Core
         /// </summary>
         private Dictionary<string, string> GetAvailabilityDomains(string region, string tenancyOcid, string apiKeyId, string privateKey)
         {
-            cm.logger.Log("DEBUG", "Start GetAvailabilityDomains", 0);
+            cm.logger.Log("DEBUG", "Start GetAvailabilityDomains");
             try
             {
                 string ociService = "identity";
@@ -550,7 +550,7 @@ namespace SyncOCI.Core
             }
             catch (Exception e)
             {
-                cm.logger.Log("ERROR", "GetAvailabilityDomains-Exception: " + e, 0);
+                cm.logger.Log("ERROR", "GetAvailabilityDomains-Exception: " + e);
                 return null;
             }
         }
@@ -561,7 +561,7 @@ namespace SyncOCI.Core
         /// </summary>
         private string GetNameSpace(string region, string tenancyOcid, string apiKeyId, string privateKey)
         {
-            cm.logger.Log("DEBUG", "Start GetNameSpace", 0);
+            cm.logger.Log("DEBUG", "Start GetNameSpace");
             try
             {
                 string ociService = "objectstorage";
@@ -576,14 +576,14 @@ namespace SyncOCI.Core
             }
             catch (Exception e)
             {
-                cm.logger.Log("ERROR", "GetNameSpace-Exception: " + e, 0);
+                cm.logger.Log("ERROR", "GetNameSpace-Exception: " + e);
                 return null;
             }
         }
 
         private string CreateOCIRequestUrl(string ociService, string region, string domain, string apiVersion, string ociResource, string ociParentList, string ociRequestStructure, string compartmentId, Dictionary<string, string> additionalparameters)
         {
-            cm.logger.Log("DEBUG", "start CreateOCIRequestUrl", 0);
+            cm.logger.Log("DEBUG", "start CreateOCIRequestUrl");
             try
             {
                 string ociRequestUri;
@@ -626,7 +626,7 @@ namespace SyncOCI.Core
             }
             catch (Exception ex)
             {
-                cm.logger.Log("ERROR", "CreateOCIRequestUrl General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]", 0);
+                cm.logger.Log("ERROR", "CreateOCIRequestUrl General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]");
                 return null;
             }
         }
@@ -636,19 +636,19 @@ namespace SyncOCI.Core
         /// </summary>
         private string ExtractNextPageToken(HttpResponseMessage response)
         {
-            cm.logger.Log("DEBUG", "start ExtractNextPageToken", 0);
+            cm.logger.Log("DEBUG", "start ExtractNextPageToken");
             string nextPageToken = null;
             try
             {
                 if (response.Headers.TryGetValues("opc-next-page", out var values))
                 {
                     nextPageToken = values.FirstOrDefault();
-                    cm.logger.Log("INFO", "there is another page", 0);
+                    cm.logger.Log("INFO", "there is another page");
                 }
             }
             catch (Exception ex)
             {
-                cm.logger.Log("ERROR", "ExtractNextPageToken General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]", 0);
+                cm.logger.Log("ERROR", "ExtractNextPageToken General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]");
                 return null;
             }
 
@@ -661,7 +661,7 @@ namespace SyncOCI.Core
         /// </summary>
         public string GenerateSignature(string url, string apiKeyId, string privateKey, string currentDate)
         {
-            cm.logger.Log("DEBUG", "start GenerateSignature", 0);
+            cm.logger.Log("DEBUG", "start GenerateSignature");
             try
             {
                 // Parse the URL
@@ -703,7 +703,7 @@ namespace SyncOCI.Core
                 return authorizationHeader;
             }
             catch (Exception ex)
-            { cm.logger.Log("ERROR", "GenerateSignature General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]", 0); throw; }
+            { cm.logger.Log("ERROR", "GenerateSignature General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]"); throw; }
 
         }
         /// <summary>
@@ -712,7 +712,7 @@ namespace SyncOCI.Core
         /// </summary>
         private string SignData(string data, string privateKeyPem)
         {
-            cm.logger.Log("DEBUG", "start SignData", 0);
+            cm.logger.Log("DEBUG", "start SignData");
 
             // Importar la llave privada en formato PEM
             RSAParameters privateKeyParams = GetRsaParametersFromPem(privateKeyPem);
@@ -737,7 +737,7 @@ namespace SyncOCI.Core
         /// </summary>
         private RSAParameters GetRsaParametersFromPem(string privateKeyPem)
         {
-            cm.logger.Log("DEBUG", "start GetRsaParametersFromPem", 0);
+            cm.logger.Log("DEBUG", "start GetRsaParametersFromPem");
             // Convertir la llave privada en formato PEM a RSA parameters usando BouncyCastle
             using (StringReader reader = new StringReader(privateKeyPem))
             {
