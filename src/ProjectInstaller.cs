@@ -130,16 +130,16 @@ namespace SyncOCI
         /// </summary>
         private void DeleteFilesUninstall()
         {
-            DirectoryInfo downloadedMessageInfo = new DirectoryInfo(InstallationPath());
+            DirectoryInfo installationFolder = new DirectoryInfo(InstallationPath());
 
             // Keeps only the executable; subfolders such as tmp and logs are removed with
             // everything in them.
-            foreach (FileInfo file in downloadedMessageInfo.EnumerateFiles())
+            foreach (FileInfo file in installationFolder.EnumerateFiles())
             {
                 if (file.Name != exeName)
                     file.Delete();
             }
-            foreach (DirectoryInfo subDirectory in downloadedMessageInfo.EnumerateDirectories())
+            foreach (DirectoryInfo subDirectory in installationFolder.EnumerateDirectories())
             {
                 subDirectory.Delete(true);
             }

@@ -52,14 +52,14 @@ namespace SyncOCI.Core
                 return;
             }
             // Hex doubles the size: a 1,000-byte zip becomes 2,000 characters.
-            string ddBinContent = BitConverter.ToString(zipContent).Replace("-", "");
+            string binContent = BitConverter.ToString(zipContent).Replace("-", "");
 
 
             string logPullerModel = JsonConvert.SerializeObject(new LogPullerModel()
                     {
                         ElementObjID = objectID,
                         ModuleName = productName,
-                        BinContent = ddBinContent
+                        BinContent = binContent
                     });
 
             rbMq.Publish(logPullerModel, cm.MQ_LOGPULLER_ROUTING_KEY, rbMq.publishChannelLogPuller);
