@@ -31,13 +31,13 @@ namespace SyncOCI
             this.syncOCIProcessInstaller1 = new System.ServiceProcess.ServiceProcessInstaller();
             this.syncOCIInstaller1 = new System.ServiceProcess.ServiceInstaller();
             // 
-            // serviceProcessInstaller1
+            // syncOCIProcessInstaller1
             // 
             this.syncOCIProcessInstaller1.Account = System.ServiceProcess.ServiceAccount.LocalSystem;
             this.syncOCIProcessInstaller1.Password = null;
             this.syncOCIProcessInstaller1.Username = null;
             // 
-            // serviceInstaller1
+            // syncOCIInstaller1
             // 
             this.syncOCIInstaller1.Description = "OCI Integration Module for PrileVan";
             this.syncOCIInstaller1.DisplayName = "PrileVan OCI Integration";
