@@ -252,8 +252,7 @@ namespace SyncOCI
                     nextTime = lastTime.AddHours(1);
                 }
 
-                TimeSpan ts = nextTime.Subtract(lastTime);
-                double res = ts.TotalMilliseconds;
+                double res = nextTime.Subtract(lastTime).TotalMilliseconds;
                 cm.logger.Log("INFO", "TimeExec: current datetime;" + lastTime.ToString() + ". Next hour to sync: " + nextTime.ToString());
 
                 return res;
