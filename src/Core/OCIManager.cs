@@ -415,7 +415,7 @@ namespace SyncOCI.Core
                     string tempRequestUri = requestUri;
                     if (!string.IsNullOrEmpty(nextPage))
                     {
-                        tempRequestUri += (tempRequestUri.Contains("?") ? "&" : "?") + $"page={nextPage}";
+                        tempRequestUri = AppendQueryParameter(tempRequestUri, "page", nextPage);
                     }
 
                     // The signature must be recomputed for each page because the page token
@@ -618,7 +618,7 @@ namespace SyncOCI.Core
                 {
                     foreach (var kvp in additionalparameters)
                     {
-                        ociRequestUri = ociRequestUri + (ociRequestUri.Contains("?") ? "&" : "?") + kvp.Key + "=" + kvp.Value;
+                        ociRequestUri = AppendQueryParameter(ociRequestUri, kvp.Key, kvp.Value);
                     }
                 }
 
@@ -629,6 +629,13 @@ namespace SyncOCI.Core
                 cm.logger.Log("ERROR", "CreateOCIRequestUrl General Error : " + ex.Message + " | " + ex.StackTrace + " [ " + ex.GetType().ToString() + "]");
                 return null;
             }
+        }
+        /// <summary>
+        /// Adds name=value to the query: after '?' when the URL has no query yet, else after an ampersand.
+        /// </summary>
+        private static string AppendQueryParameter(string requestUri, string name, string value)
+        {
+            return requestUri + (requestUri.Contains("?") ? "&" : "?") + name + "=" + value;
         }
         /// <summary>
         /// Returns the first value of the opc-next-page header, or null when there are no more
